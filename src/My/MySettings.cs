@@ -1,0 +1,9 @@
+namespace EposServer.My
+{
+    /// <summary>
+    /// Declared with no members; nothing shown reads from it.
+    /// </summary>
+    internal sealed class MySettings
+    {
+    }
+}
