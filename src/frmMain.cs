@@ -962,6 +962,9 @@ namespace EposServer
             lstConnections.Columns.Add("GUID", 200, HorizontalAlignment.Left);
             lstConnections.FullRowSelect = true;
             lstConnections.MultiSelect = false;
+            // The server's threads fill this list while its tab may be hidden. Its handle is made
+            // now, since Mono answers InvokeRequired from the control's own handle alone.
+            _ = lstConnections.Handle;
             lstTracks.Columns.Clear();
             int iColWidth = 60;
             lstTracks.Columns.Add("TrackName", 200, HorizontalAlignment.Left);
@@ -1089,43 +1092,43 @@ namespace EposServer
         }
 
         /// <summary>
-        /// Runs off the UI thread, so all output goes through AddListBoxItemServer, which marshals
-        /// itself to the UI thread.
+        /// Runs off the UI thread, so all output goes through DoStatus, whose AddListBoxItemServer
+        /// marshals itself to the UI thread, and into the log file.
         /// </summary>
         private void LoadThread()
         {
             cUtilities.CreateFolder(m_szAppPath + "LogFiles\\");
             var dbRec = new cRecordset();
-            AddListBoxItemServer(0, 0, 0, "0", "Welcome To EposServer .Net Core Release" + cUtilities.FileVersionString(System.Reflection.Assembly.GetExecutingAssembly()));
+            DoStatus(0, 0, 0, "0", "Welcome To EposServer .Net Core Release" + cUtilities.FileVersionString(System.Reflection.Assembly.GetExecutingAssembly()));
             if (cRecordset.DatabaseType == cRecordset.eDatabase.SQLExress)
             {
-                AddListBoxItemServer(0, 0, 0, "0", "Checking SQL Service");
+                DoStatus(0, 0, 0, "0", "Checking SQL Service");
                 var objService = new cWindowsService("MSSQL$SQLEXPRESS");
                 if (objService.WaitForStart())
                 {
-                    AddListBoxItemServer(0, 0, 0, "0", "SQL Service Started");
+                    DoStatus(0, 0, 0, "0", "SQL Service Started");
                 }
                 else
                 {
-                    AddListBoxItemServer(0, 0, 0, "0", "SQL Service Not Running");
+                    DoStatus(0, 0, 0, "0", "SQL Service Not Running");
                 }
             }
 
-            AddListBoxItemServer(0, 0, 0, "0", "App Path = " + m_szAppPath);
+            DoStatus(0, 0, 0, "0", "App Path = " + m_szAppPath);
             Label lblReturn = null;
             var objConnResult = dbRec.VaildSqlConnection(m_szAppPath, ref lblReturn);
             if (objConnResult.m_bOK == false)
             {
-                AddListBoxItemServer(0, 0, 0, "0", "DataBase Error: " + objConnResult.m_szError);
+                DoStatus(0, 0, 0, "0", "DataBase Error: " + objConnResult.m_szError);
             }
             else
             {
-                AddListBoxItemServer(0, 0, 0, "0", "SQL Connection OK");
+                DoStatus(0, 0, 0, "0", "SQL Connection OK");
             }
 
             if (m_bMemoryWatch == true)
             {
-                AddListBoxItemServer(0, 0, 0, "0", "MEMWatch Enabled");
+                DoStatus(0, 0, 0, "0", "MEMWatch Enabled");
             }
 
             try
@@ -1134,7 +1137,7 @@ namespace EposServer
             }
             catch (Exception Ex)
             {
-                AddListBoxItemServer(0, 0, 0, "0", "TCPServer Exception: " + Ex.Message);
+                DoStatus(0, 0, 0, "0", "TCPServer Exception: " + Ex.Message);
             }
 
             try
@@ -1146,7 +1149,7 @@ namespace EposServer
             }
             catch (Exception Ex)
             {
-                AddListBoxItemServer(0, 0, 0, "0", "StartServer Exception: " + Ex.Message);
+                DoStatus(0, 0, 0, "0", "StartServer Exception: " + Ex.Message);
             }
 
             if (m_bMemoryWatch == true)
@@ -1160,7 +1163,7 @@ namespace EposServer
             // The tray icon starts in the no-connection state, and connect and disconnect events
             // switch it after that.
             SafeSetIcon(m_objCommsOffIcon);
-            AddListBoxItemServer(0, 0, 0, "0", "Out LoadThread");
+            DoStatus(0, 0, 0, "0", "Out LoadThread");
         }
 
         /// <summary>
