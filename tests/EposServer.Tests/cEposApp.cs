@@ -156,14 +156,23 @@ namespace EposServer.Tests
             Marshal.Copy(objBuf, 0, objData.lpData, objBuf.Length);
             IntPtr pData = Marshal.AllocHGlobal(Marshal.SizeOf(objData));
             Marshal.StructureToPtr(objData, pData, false);
+            int iResult = WndProc(0x4A, pData);
+            Marshal.FreeHGlobal(objData.lpData);
+            Marshal.FreeHGlobal(pData);
+            return iResult;
+        }
+
+        /// <summary>
+        /// Hands the form a window message and returns its answer.
+        /// </summary>
+        public int WndProc(int iMsg, IntPtr pParam)
+        {
             object[] objArgs = { null };
             Ui(() =>
             {
-                objArgs[0] = Message.Create(Form.Handle, 0x4A, IntPtr.Zero, pData);
+                objArgs[0] = Message.Create(Form.Handle, iMsg, IntPtr.Zero, pParam);
                 return typeof(frmMain).GetMethod("WndProc", ANY).Invoke(Form, objArgs);
             });
-            Marshal.FreeHGlobal(objData.lpData);
-            Marshal.FreeHGlobal(pData);
             return (int)((Message)objArgs[0]).Result;
         }
 

@@ -40,9 +40,16 @@ namespace EposServer.Tests
             });
         }
 
+        // The last request of a test before may still be leaving the Connections list.
+        private bool ConnectionsEmpty()
+        {
+            return m_objApp.Ui(() => m_objApp.Get<ListView>("lstConnections").Items.Count == 0);
+        }
+
         [Fact]
         public void Request_IsListedOnConnectionsWhileItRuns()
         {
+            cEposApp.WaitFor(ConnectionsEmpty);
             var objServer = m_objApp.Get<cTCPServer2>("TCPServer");
             var objGate = new ManualResetEventSlim();
             EventHandler<cTCPServer2.TCPServerEventArgs> objHold = (sender, e) => objGate.Wait(10000);
@@ -57,7 +64,7 @@ namespace EposServer.Tests
                 Assert.Equal(m_objApp.Get<System.Drawing.Icon>("m_objCommsOnIcon"), m_objApp.Ui(() => m_objApp.Get<NotifyIcon>("NotifyIcon1").Icon));
                 objGate.Set();
                 Assert.Equal("OK", objReply.Result);
-                Assert.True(cEposApp.WaitFor(() => m_objApp.Ui(() => m_objApp.Get<ListView>("lstConnections").Items.Count == 0)));
+                Assert.True(cEposApp.WaitFor(ConnectionsEmpty));
                 Assert.True(cEposApp.WaitFor(() => m_objApp.Get<System.Drawing.Icon>("m_objCommsOffIcon") == m_objApp.Ui(() => m_objApp.Get<NotifyIcon>("NotifyIcon1").Icon)));
             }
             finally
@@ -177,6 +184,8 @@ namespace EposServer.Tests
         [Fact]
         public void PauseAndClear_LeaveTheLogFileWhole()
         {
+            // A pause also holds the Connections list as it is, so it starts once that is empty.
+            cEposApp.WaitFor(ConnectionsEmpty);
             m_objApp.Click("Button4");
             int iFrom = LogEnd();
             Assert.Equal("ERROR", cEposApp.Request("PAUSED"));
@@ -228,6 +237,17 @@ namespace EposServer.Tests
             Assert.Equal(1, m_objApp.CopyData("UNKNOWN"));
             Assert.Equal(0, m_objApp.CopyData(""));
             Assert.True(m_objApp.MainThread.IsAlive);
+        }
+
+        [Fact]
+        public void SessionEnding_TellsThisTillToQuitFirst()
+        {
+            using (var objTill = new cTestTill())
+            {
+                m_objApp.WndProc(0x11, IntPtr.Zero);
+                Assert.Equal("1,1,QUIT_APP", objTill.Jobs(1)[0]);
+                Assert.True(m_objApp.MainThread.IsAlive);
+            }
         }
 
         [Fact]
