@@ -28,22 +28,29 @@ namespace EposServer.Tests
             return cEposApp.LogText().Length;
         }
 
+        // The rows of a list, each with its columns joined by "|".
+        private string[] Rows(string szList)
+        {
+            return m_objApp.Ui(() => m_objApp.Get<ListView>(szList).Items.Cast<ListViewItem>().Select(objItem => string.Join("|", objItem.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(objSub => objSub.Text))).ToArray());
+        }
+
         // Opens a tab as a click does, so its list is read afresh.
         private string[] ShowTab(string szPage, string szList)
         {
-            return m_objApp.Ui(() =>
+            m_objApp.Ui(() =>
             {
                 TabControl objTabs = m_objApp.Get<TabControl>("TabControl1");
                 objTabs.SelectedIndex = 0;
                 objTabs.SelectedTab = m_objApp.Get<TabPage>(szPage);
-                return m_objApp.Get<ListView>(szList).Items.Cast<ListViewItem>().Select(objItem => string.Join("|", objItem.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(objSub => objSub.Text))).ToArray();
+                return 0;
             });
+            return Rows(szList);
         }
 
         // The last request of a test before may still be leaving the Connections list.
         private bool ConnectionsEmpty()
         {
-            return m_objApp.Ui(() => m_objApp.Get<ListView>("lstConnections").Items.Count == 0);
+            return Rows("lstConnections").Length == 0;
         }
 
         [Fact]
@@ -57,7 +64,7 @@ namespace EposServer.Tests
             try
             {
                 Task<string> objReply = Task.Run(() => cEposApp.Request("4,2,99"));
-                string[] szRow = cEposApp.WaitFor(() => m_objApp.Ui(() => m_objApp.Get<ListView>("lstConnections").Items.Cast<ListViewItem>().Select(objItem => objItem.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(objSub => objSub.Text).ToArray()).FirstOrDefault()));
+                string[] szRow = cEposApp.WaitFor(() => Rows("lstConnections").FirstOrDefault())?.Split('|');
                 Assert.NotNull(szRow);
                 Assert.Equal("127.0.0.1", szRow[0]);
                 Assert.Equal("4", szRow[2]);
