@@ -916,7 +916,7 @@ namespace EposServer
             {
                 // When help text was shown the server never starts, and the load thread is not
                 // launched.
-                Shutdown();
+                BeginInvoke(new Action(Shutdown));
                 return;
             }
 
@@ -1092,43 +1092,43 @@ namespace EposServer
         }
 
         /// <summary>
-        /// Runs off the UI thread, so all output goes through DoStatus, whose AddListBoxItemServer
-        /// marshals itself to the UI thread, and into the log file.
+        /// Runs off the UI thread, so all output goes through AddListBoxItemServer, which marshals
+        /// itself to the UI thread.
         /// </summary>
         private void LoadThread()
         {
             cUtilities.CreateFolder(m_szAppPath + "LogFiles\\");
             var dbRec = new cRecordset();
-            DoStatus(0, 0, 0, "0", "Welcome To EposServer .Net Core Release" + cUtilities.FileVersionString(System.Reflection.Assembly.GetExecutingAssembly()));
+            AddListBoxItemServer(0, 0, 0, "0", "Welcome To EposServer .Net Core Release" + cUtilities.FileVersionString(System.Reflection.Assembly.GetExecutingAssembly()));
             if (cRecordset.DatabaseType == cRecordset.eDatabase.SQLExress)
             {
-                DoStatus(0, 0, 0, "0", "Checking SQL Service");
+                AddListBoxItemServer(0, 0, 0, "0", "Checking SQL Service");
                 var objService = new cWindowsService("MSSQL$SQLEXPRESS");
                 if (objService.WaitForStart())
                 {
-                    DoStatus(0, 0, 0, "0", "SQL Service Started");
+                    AddListBoxItemServer(0, 0, 0, "0", "SQL Service Started");
                 }
                 else
                 {
-                    DoStatus(0, 0, 0, "0", "SQL Service Not Running");
+                    AddListBoxItemServer(0, 0, 0, "0", "SQL Service Not Running");
                 }
             }
 
-            DoStatus(0, 0, 0, "0", "App Path = " + m_szAppPath);
+            AddListBoxItemServer(0, 0, 0, "0", "App Path = " + m_szAppPath);
             Label lblReturn = null;
             var objConnResult = dbRec.VaildSqlConnection(m_szAppPath, ref lblReturn);
             if (objConnResult.m_bOK == false)
             {
-                DoStatus(0, 0, 0, "0", "DataBase Error: " + objConnResult.m_szError);
+                AddListBoxItemServer(0, 0, 0, "0", "DataBase Error: " + objConnResult.m_szError);
             }
             else
             {
-                DoStatus(0, 0, 0, "0", "SQL Connection OK");
+                AddListBoxItemServer(0, 0, 0, "0", "SQL Connection OK");
             }
 
             if (m_bMemoryWatch == true)
             {
-                DoStatus(0, 0, 0, "0", "MEMWatch Enabled");
+                AddListBoxItemServer(0, 0, 0, "0", "MEMWatch Enabled");
             }
 
             try
@@ -1137,7 +1137,7 @@ namespace EposServer
             }
             catch (Exception Ex)
             {
-                DoStatus(0, 0, 0, "0", "TCPServer Exception: " + Ex.Message);
+                AddListBoxItemServer(0, 0, 0, "0", "TCPServer Exception: " + Ex.Message);
             }
 
             try
@@ -1149,7 +1149,7 @@ namespace EposServer
             }
             catch (Exception Ex)
             {
-                DoStatus(0, 0, 0, "0", "StartServer Exception: " + Ex.Message);
+                AddListBoxItemServer(0, 0, 0, "0", "StartServer Exception: " + Ex.Message);
             }
 
             if (m_bMemoryWatch == true)
@@ -1163,7 +1163,7 @@ namespace EposServer
             // The tray icon starts in the no-connection state, and connect and disconnect events
             // switch it after that.
             SafeSetIcon(m_objCommsOffIcon);
-            DoStatus(0, 0, 0, "0", "Out LoadThread");
+            AddListBoxItemServer(0, 0, 0, "0", "Out LoadThread");
         }
 
         /// <summary>

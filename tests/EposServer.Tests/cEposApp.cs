@@ -24,10 +24,9 @@ namespace EposServer.Tests
 
         public cEposApp()
         {
-            int iFrom = LogText().Length;
             MainThread = RunMain();
             Form = WaitFor(() => FindForm("Epos Server") as frmMain);
-            LogHas("Out LoadThread", iFrom);
+            WaitFor(() => Array.IndexOf(ServerLog(), "Out LoadThread") >= 0);
         }
 
         public static Thread RunMain()

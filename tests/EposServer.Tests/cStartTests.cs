@@ -27,7 +27,7 @@ namespace EposServer.Tests
         }
 
         [Fact]
-        public void Load_ShowsAndLogsEachStatusLine_QuitServerFreesThePort()
+        public void Load_ShowsEachStatusLine_LogsTheServers_QuitServerFreesThePort()
         {
             int iFrom = cEposApp.LogText().Length;
             using (var objApp = new cEposApp())
@@ -36,10 +36,12 @@ namespace EposServer.Tests
                 string[] szScreen = objApp.ServerLog();
                 string szFile = cEposApp.LogText().Substring(iFrom);
                 foreach (string szLine in new[] { "Welcome To EposServer .Net Core Release" + szVersion, "App Path = " + cEposApp.AppPath, "SQL Connection OK", "This Ecr 1 Loaded: 127.0.0.1 UDP Port 16001", "Server Started On Port 16000" })
-                {
                     Assert.Contains(szLine, szScreen);
-                    Assert.Contains("|" + szLine, szFile);
-                }
+
+                // The load thread's own lines stay on the screen; the server's reach the file too.
+                Assert.DoesNotContain("App Path = ", szFile);
+                Assert.Contains("|This Ecr 1 Loaded: 127.0.0.1 UDP Port 16001", szFile);
+                Assert.Contains("|Server Started On Port 16000", szFile);
 
                 objApp.Click("Button1");
                 Assert.True(objApp.MainThread.Join(10000));
@@ -61,6 +63,7 @@ namespace EposServer.Tests
                     Assert.NotNull(szBox);
                     Xdotool("key --window " + szBox + " Return");
                     Assert.True(objApp.WaitForExit(10000));
+                    Assert.Equal(0, objApp.ExitCode);
                 }
                 finally
                 {
