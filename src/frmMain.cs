@@ -1209,9 +1209,9 @@ namespace EposServer
                 // Nothing is sent, and no prompt is shown, until this till's record has been
                 // loaded.
                 int iNo = cUtilities.StringToInt(Interaction.InputBox("Enter No Of Transactions", "Input", "", -1, -1));
-                // The loop bound is inclusive, so entering 3 sends 4 test transactions. A negative
-                // count sends none. All of this runs on the UI thread.
-                for (int n = 0, loopTo = iNo; n <= loopTo; n++)
+                // Entering 3 sends 3 test transactions; zero or a negative count sends none. All
+                // of this runs on the UI thread.
+                for (int n = 0, loopTo = iNo; n < loopTo; n++)
                 {
                     var objUDP = new cUDPSender(m_szAppPath, cUDPSender.eIRCJobTypes.WINDOWSEcrTestTrans, string.Empty, cGlobal.gblThisEcr);
                     bool bOK = objUDP.RunJob(cGlobal.gblThisEcr);

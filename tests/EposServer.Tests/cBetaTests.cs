@@ -37,17 +37,17 @@ namespace EposServer.Tests
         }
 
         [Fact]
-        public void SimTrans_SendsOneMoreTestTransactionThanAsked()
+        public void SimTrans_SendsAsManyTestTransactionsAsAsked()
         {
             int iFrom = cEposApp.LogText().Length;
             using (var objTill = new cTestTill())
             {
                 m_objApp.Click("Button5");
                 cEposApp.AnswerInputBox("2");
-                objTill.Jobs(3);
+                objTill.Jobs(2);
                 // The loop runs on the UI thread, so once that thread answers, every send is done.
                 m_objApp.Ui(() => 0);
-                Assert.Equal(new[] { "5,1,", "5,1,", "5,1," }, objTill.Jobs(3));
+                Assert.Equal(new[] { "5,1,", "5,1," }, objTill.Jobs(2));
                 Assert.True(cEposApp.LogHas("Simulate Transaction Message OK", iFrom));
                 Assert.DoesNotContain("USER PRESSED INFO", cEposApp.LogText().Substring(iFrom));
             }
