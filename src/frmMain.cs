@@ -782,8 +782,7 @@ namespace EposServer
 
         protected override void WndProc(ref Message m)
         {
-            var msg = m.Msg;
-            switch (msg)
+            switch (m.Msg)
             {
                 case WM_ENDSESSION:
                     // The session is ending, so EPOS gets up to four seconds to go before the
@@ -823,10 +822,10 @@ namespace EposServer
                     }
 
                 default:
-                    // Message 74 is WM_COPYDATA, which another process uses to send a text
-                    // command. A failure while handling it returns 0 to the sender, and the
-                    // message is not passed to the base procedure.
-                    if ((m.Msg == 74))
+                    // WM_COPYDATA is what another process uses to send a text command. A failure
+                    // while handling it returns 0 to the sender, and the message is not passed to
+                    // the base procedure.
+                    if (m.Msg == modMain.WM_COPYDATA)
                     {
                         try
                         {
