@@ -74,7 +74,7 @@ namespace EposServer
         private delegate void SetAddConnectionItemCallback(string szIP, DateTime dtTime, cTCPServer2.IRCJobTypes eJob, string szGUID);
         private delegate void SetIcon(System.Drawing.Icon objIcon);
         private delegate void SetRemoveConnectionItemCallback(string szGUID);
-        private delegate void SetTextCallback(long lThreadID, long lFromEcr, long lPrinterNo, string szPort, string szMessage);
+        private delegate void SetTextCallback(long lThreadID, long lFromEcr, long lJobNo, string szPort, string szMessage);
         private const int WM_QUERYENDSESSION = 0x11;
         private const int WM_ENDSESSION = 0x16;
         private cCommandLineArgs m_objArgs;
@@ -1272,14 +1272,14 @@ namespace EposServer
         /// Fixed-width fields separated by pipes. For example, thread 42, till 3 and job 7 give
         /// "0000000042|0003|0000000007|", and the port is right-aligned in 26 characters.
         /// </summary>
-        private void LogEntry(long lThreadID, long lFromEcr, long lPrinterNo, string szPort, string szMessage)
+        private void LogEntry(long lThreadID, long lFromEcr, long lJobNo, string szPort, string szMessage)
         {
             string szMsg = string.Empty;
             szMsg = szMsg + DateTime.Now.ToShortDateString() + "|";
             szMsg = szMsg + DateTime.Now.Hour.ToString().PadLeft(2, '0') + ":" + DateTime.Now.Minute.ToString().PadLeft(2, '0') +":"+DateTime.Now.Second.ToString().PadLeft(2, '0') +  "|";
             szMsg = szMsg + lThreadID.ToString().PadLeft(10, '0') + "|";
             szMsg = szMsg + lFromEcr.ToString().PadLeft(4, '0') + "|";
-            szMsg = szMsg + lPrinterNo.ToString().PadLeft(10, '0') + "|";
+            szMsg = szMsg + lJobNo.ToString().PadLeft(10, '0') + "|";
             szMsg = szMsg + szPort.PadLeft(26) + "|";
             szMsg = szMsg + szMessage;
             cLog.Log(m_szAppPath, cLog.eLogType.LOGTOFILE, szMsg);
