@@ -84,8 +84,7 @@ public class cCommandLineArgs
                         {
                             try
                             {
-                                var loopTo = szArr2.Length - 1;
-                                for (var i = 1; i <= loopTo; i++) szData = szData + szArr2[i].ToUpper() + " ";
+                                for (var i = 1; i < szArr2.Length; i++) szData = szData + szArr2[i].ToUpper() + " ";
                             }
                             catch (Exception)
                             {
@@ -96,7 +95,6 @@ public class cCommandLineArgs
                     szArg = szArg.Trim();
                     szData = szData.Trim();
 
-                    var bFound = false;
                     // Matching is exact on the uppercased name. A repeated switch overwrites the
                     // data from its earlier occurrence, and unknown names are ignored.
                     foreach (cArg? objArg in m_arrCommands)
@@ -104,8 +102,6 @@ public class cCommandLineArgs
                         {
                             objArg.Selected = true;
                             objArg.Data = szData;
-
-                            bFound = true;
 
                             if (objArg.Type == eCommandArg.eShowHelp)
                             {

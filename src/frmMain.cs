@@ -730,7 +730,7 @@ namespace EposServer
                     // command, compared in upper case. For example "max_app,1" gives "MAX_APP". A
                     // positive cbData means the text is never empty, so szData[0] always exists.
                     string[] szData = Strings.Split(new System.Text.ASCIIEncoding().GetString(objBuf), ",", -1, Microsoft.VisualBasic.CompareMethod.Binary);
-                    string szJob = szData[0].ToUpper() ?? "";
+                    string szJob = szData[0].ToUpper();
                     if (szJob == "REFRESHCONFIG")
                     {
                         try
@@ -1210,7 +1210,7 @@ namespace EposServer
                 int iNo = cUtilities.StringToInt(Interaction.InputBox("Enter No Of Transactions", "Input", "", -1, -1));
                 // Entering 3 sends 3 test transactions; zero or a negative count sends none. All
                 // of this runs on the UI thread.
-                for (int n = 0, loopTo = iNo; n < loopTo; n++)
+                for (int n = 0; n < iNo; n++)
                 {
                     var objUDP = new cUDPSender(m_szAppPath, cUDPSender.eIRCJobTypes.WINDOWSEcrTestTrans, string.Empty, cGlobal.gblThisEcr);
                     bool bOK = objUDP.RunJob(cGlobal.gblThisEcr);
