@@ -85,25 +85,25 @@ namespace EposServer
         internal System.Windows.Forms.ContextMenuStrip ContextMenuStrip1;
         internal System.Windows.Forms.ToolStripMenuItem ShowToolStripMenuItem;
         internal System.Windows.Forms.ToolStripMenuItem ExitToolStripMenuItem;
-        internal System.Windows.Forms.Button Button1;
-        internal System.Windows.Forms.Button Button2;
+        internal System.Windows.Forms.Button BtnQuitServer;
+        internal System.Windows.Forms.Button BtnClearMessages;
         internal System.Windows.Forms.ToolStripMenuItem ConfigurationToolStripMenuItem;
         internal System.Windows.Forms.NotifyIcon NotifyIcon1;
         internal System.Windows.Forms.Button BtnQuitPosLink;
         internal System.Windows.Forms.Button BtnRecache;
-        internal System.Windows.Forms.Button Button4;
-        internal System.Windows.Forms.Button Button5;
+        internal System.Windows.Forms.Button BtnPause;
+        internal System.Windows.Forms.Button BtnInfo;
         internal System.Windows.Forms.TabControl TabControl1;
         internal System.Windows.Forms.TabPage TabPage1;
         internal System.Windows.Forms.ListView ListView1;
         internal System.Windows.Forms.TabPage TabPage2;
         internal System.Windows.Forms.ListView lstConnections;
-        internal System.Windows.Forms.Button Button6;
+        internal System.Windows.Forms.Button BtnSimBC;
         internal System.Windows.Forms.TabPage TabPage3;
         internal System.Windows.Forms.ListView lstTracks;
         internal System.Windows.Forms.TabPage TabPage4;
         internal System.Windows.Forms.ListView lstClerkLocks;
-        internal System.Windows.Forms.Button Button7;
+        internal System.Windows.Forms.Button BtnSimDallas;
 
         public frmMain()
         {
@@ -142,13 +142,13 @@ namespace EposServer
             ShowToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             ConfigurationToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             ExitToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            Button1 = new System.Windows.Forms.Button();
-            Button2 = new System.Windows.Forms.Button();
+            BtnQuitServer = new System.Windows.Forms.Button();
+            BtnClearMessages = new System.Windows.Forms.Button();
             NotifyIcon1 = new System.Windows.Forms.NotifyIcon(components);
             BtnQuitPosLink = new System.Windows.Forms.Button();
             BtnRecache = new System.Windows.Forms.Button();
-            Button4 = new System.Windows.Forms.Button();
-            Button5 = new System.Windows.Forms.Button();
+            BtnPause = new System.Windows.Forms.Button();
+            BtnInfo = new System.Windows.Forms.Button();
             TabControl1 = new System.Windows.Forms.TabControl();
             TabPage1 = new System.Windows.Forms.TabPage();
             ListView1 = new System.Windows.Forms.ListView();
@@ -158,8 +158,8 @@ namespace EposServer
             lstTracks = new System.Windows.Forms.ListView();
             TabPage4 = new System.Windows.Forms.TabPage();
             lstClerkLocks = new System.Windows.Forms.ListView();
-            Button6 = new System.Windows.Forms.Button();
-            Button7 = new System.Windows.Forms.Button();
+            BtnSimBC = new System.Windows.Forms.Button();
+            BtnSimDallas = new System.Windows.Forms.Button();
             ContextMenuStrip1.SuspendLayout();
             TabControl1.SuspendLayout();
             TabPage1.SuspendLayout();
@@ -193,27 +193,27 @@ namespace EposServer
             ExitToolStripMenuItem.Text = "Exit";
             ExitToolStripMenuItem.Click += ExitToolStripMenuItem_Click;
             //
-            // Button1
+            // BtnQuitServer
             //
-            Button1.Anchor = System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left;
-            Button1.Location = new System.Drawing.Point(12, 482);
-            Button1.Name = "Button1";
-            Button1.Size = new System.Drawing.Size(96, 29);
-            Button1.TabIndex = 3;
-            Button1.Text = "Quit Server";
-            Button1.UseVisualStyleBackColor = true;
-            Button1.Click += Button1_Click;
+            BtnQuitServer.Anchor = System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left;
+            BtnQuitServer.Location = new System.Drawing.Point(12, 482);
+            BtnQuitServer.Name = "BtnQuitServer";
+            BtnQuitServer.Size = new System.Drawing.Size(96, 29);
+            BtnQuitServer.TabIndex = 3;
+            BtnQuitServer.Text = "Quit Server";
+            BtnQuitServer.UseVisualStyleBackColor = true;
+            BtnQuitServer.Click += BtnQuitServer_Click;
             //
-            // Button2
+            // BtnClearMessages
             //
-            Button2.Anchor = System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left;
-            Button2.Location = new System.Drawing.Point(108, 482);
-            Button2.Name = "Button2";
-            Button2.Size = new System.Drawing.Size(96, 29);
-            Button2.TabIndex = 4;
-            Button2.Text = "Clear Messages";
-            Button2.UseVisualStyleBackColor = true;
-            Button2.Click += Button2_Click;
+            BtnClearMessages.Anchor = System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left;
+            BtnClearMessages.Location = new System.Drawing.Point(108, 482);
+            BtnClearMessages.Name = "BtnClearMessages";
+            BtnClearMessages.Size = new System.Drawing.Size(96, 29);
+            BtnClearMessages.TabIndex = 4;
+            BtnClearMessages.Text = "Clear Messages";
+            BtnClearMessages.UseVisualStyleBackColor = true;
+            BtnClearMessages.Click += BtnClearMessages_Click;
             //
             // NotifyIcon1
             //
@@ -244,27 +244,27 @@ namespace EposServer
             BtnRecache.UseVisualStyleBackColor = true;
             BtnRecache.Click += BtnRecache_Click;
             //
-            // Button4
+            // BtnPause
             //
-            Button4.Anchor = System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left;
-            Button4.Location = new System.Drawing.Point(397, 482);
-            Button4.Name = "Button4";
-            Button4.Size = new System.Drawing.Size(96, 29);
-            Button4.TabIndex = 8;
-            Button4.Text = "Pause";
-            Button4.UseVisualStyleBackColor = true;
-            Button4.Click += Button4_Click;
+            BtnPause.Anchor = System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left;
+            BtnPause.Location = new System.Drawing.Point(397, 482);
+            BtnPause.Name = "BtnPause";
+            BtnPause.Size = new System.Drawing.Size(96, 29);
+            BtnPause.TabIndex = 8;
+            BtnPause.Text = "Pause";
+            BtnPause.UseVisualStyleBackColor = true;
+            BtnPause.Click += BtnPause_Click;
             //
-            // Button5
+            // BtnInfo
             //
-            Button5.Anchor = System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left;
-            Button5.Location = new System.Drawing.Point(493, 482);
-            Button5.Name = "Button5";
-            Button5.Size = new System.Drawing.Size(96, 29);
-            Button5.TabIndex = 9;
-            Button5.Text = "Info";
-            Button5.UseVisualStyleBackColor = true;
-            Button5.Click += Button5_Click;
+            BtnInfo.Anchor = System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left;
+            BtnInfo.Location = new System.Drawing.Point(493, 482);
+            BtnInfo.Name = "BtnInfo";
+            BtnInfo.Size = new System.Drawing.Size(96, 29);
+            BtnInfo.TabIndex = 9;
+            BtnInfo.Text = "Info";
+            BtnInfo.UseVisualStyleBackColor = true;
+            BtnInfo.Click += BtnInfo_Click;
             //
             // TabControl1
             //
@@ -374,42 +374,42 @@ namespace EposServer
             lstClerkLocks.UseCompatibleStateImageBehavior = false;
             lstClerkLocks.View = System.Windows.Forms.View.Details;
             //
-            // Button6
+            // BtnSimBC
             //
-            Button6.Anchor = System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left;
-            Button6.Location = new System.Drawing.Point(590, 482);
-            Button6.Name = "Button6";
-            Button6.Size = new System.Drawing.Size(96, 29);
-            Button6.TabIndex = 11;
-            Button6.Text = "Sim BC";
-            Button6.UseVisualStyleBackColor = true;
-            Button6.Click += Button6_Click;
+            BtnSimBC.Anchor = System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left;
+            BtnSimBC.Location = new System.Drawing.Point(590, 482);
+            BtnSimBC.Name = "BtnSimBC";
+            BtnSimBC.Size = new System.Drawing.Size(96, 29);
+            BtnSimBC.TabIndex = 11;
+            BtnSimBC.Text = "Sim BC";
+            BtnSimBC.UseVisualStyleBackColor = true;
+            BtnSimBC.Click += BtnSimBC_Click;
             //
-            // Button7
+            // BtnSimDallas
             //
-            Button7.Anchor = System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left;
-            Button7.Location = new System.Drawing.Point(687, 482);
-            Button7.Name = "Button7";
-            Button7.Size = new System.Drawing.Size(96, 29);
-            Button7.TabIndex = 12;
-            Button7.Text = "Sim Dallas";
-            Button7.UseVisualStyleBackColor = true;
-            Button7.Click += Button7_Click;
+            BtnSimDallas.Anchor = System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left;
+            BtnSimDallas.Location = new System.Drawing.Point(687, 482);
+            BtnSimDallas.Name = "BtnSimDallas";
+            BtnSimDallas.Size = new System.Drawing.Size(96, 29);
+            BtnSimDallas.TabIndex = 12;
+            BtnSimDallas.Text = "Sim Dallas";
+            BtnSimDallas.UseVisualStyleBackColor = true;
+            BtnSimDallas.Click += BtnSimDallas_Click;
             //
             // frmMain
             //
             AutoScaleDimensions = new System.Drawing.SizeF(6f, 13f);
             AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             ClientSize = new System.Drawing.Size(798, 523);
-            Controls.Add(Button7);
-            Controls.Add(Button6);
+            Controls.Add(BtnSimDallas);
+            Controls.Add(BtnSimBC);
             Controls.Add(TabControl1);
-            Controls.Add(Button5);
-            Controls.Add(Button2);
-            Controls.Add(Button4);
+            Controls.Add(BtnInfo);
+            Controls.Add(BtnClearMessages);
+            Controls.Add(BtnPause);
             Controls.Add(BtnRecache);
             Controls.Add(BtnQuitPosLink);
-            Controls.Add(Button1);
+            Controls.Add(BtnQuitServer);
             Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 0);
             Icon = (System.Drawing.Icon)resources.GetObject("$this.Icon");
             Name = "frmMain";
@@ -1285,13 +1285,13 @@ namespace EposServer
             cLog.Log(m_szAppPath, cLog.eLogType.LOGTOFILE, szMsg);
         }
 
-        private void Button1_Click(object sender, EventArgs e)
+        private void BtnQuitServer_Click(object sender, EventArgs e)
         {
             DoStatus(0, 0, 0, "0", "USER PRESSED QUIT SERVER");
             Shutdown();
         }
 
-        private void Button2_Click(object sender, EventArgs e)
+        private void BtnClearMessages_Click(object sender, EventArgs e)
         {
             DoStatus(0, 0, 0, "0", "USER PRESSED CLEAR MESSAGES");
             ListView1.Items.Clear();
@@ -1428,7 +1428,7 @@ namespace EposServer
             objThread.Start();
         }
 
-        private void Button4_Click(object sender, EventArgs e)
+        private void BtnPause_Click(object sender, EventArgs e)
         {
             DoStatus(0, 0, 0, "0", "USER PRESSED PAUSE");
             // The message is logged before the toggle. On pausing it still shows on screen. On
@@ -1436,7 +1436,7 @@ namespace EposServer
             m_bPause = !m_bPause;
         }
 
-        private void Button5_Click(object sender, EventArgs e)
+        private void BtnInfo_Click(object sender, EventArgs e)
         {
             // In beta mode this button runs the transaction simulation instead of showing server
             // info.
@@ -1456,7 +1456,7 @@ namespace EposServer
             }
         }
 
-        private void Button6_Click(object sender, EventArgs e)
+        private void BtnSimBC_Click(object sender, EventArgs e)
         {
             DoStatus(0, 0, 0, "0", "USER PRESSED SIMBE");
             string szBC = Interaction.InputBox("Enter String", "Input", "", -1, -1);
@@ -1541,7 +1541,7 @@ namespace EposServer
             }
         }
 
-        private void Button7_Click(object sender, EventArgs e)
+        private void BtnSimDallas_Click(object sender, EventArgs e)
         {
             DoStatus(0, 0, 0, "0", "USER PRESSED SIM DALLAS");
             string szKey = Interaction.InputBox("Enter String", "Input", "", -1, -1);

@@ -42,7 +42,7 @@ namespace EposServer.Tests
             int iFrom = cEposApp.LogText().Length;
             using (var objTill = new cTestTill())
             {
-                m_objApp.Click("Button5");
+                m_objApp.Click("BtnInfo");
                 cEposApp.AnswerInputBox("2");
                 objTill.Jobs(2);
                 // The loop runs on the UI thread, so once that thread answers, every send is done.

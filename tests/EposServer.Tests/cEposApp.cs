@@ -43,7 +43,7 @@ namespace EposServer.Tests
         public void Dispose()
         {
             if (MainThread.IsAlive)
-                Click("Button1");
+                Click("BtnQuitServer");
             MainThread.Join(10000);
         }
 

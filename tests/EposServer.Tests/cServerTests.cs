@@ -127,7 +127,7 @@ namespace EposServer.Tests
             try
             {
                 Assert.Equal("OK", cEposApp.Request("5,1," + szFolder));
-                m_objApp.Click("Button2");
+                m_objApp.Click("BtnClearMessages");
                 Assert.True(cEposApp.LogHas("USER PRESSED CLEAR MESSAGES", 0, szAppPath: szFolder));
             }
             finally
@@ -182,7 +182,7 @@ namespace EposServer.Tests
         public void Info_ListsTheServerFigures()
         {
             int iFrom = LogEnd();
-            m_objApp.Click("Button5");
+            m_objApp.Click("BtnInfo");
             Assert.True(cEposApp.LogHas("Port: 16000", iFrom));
             Assert.True(cEposApp.LogHas("Requests Served: ", iFrom));
             Assert.True(cEposApp.LogHas("This Ecr: 1", iFrom));
@@ -193,14 +193,14 @@ namespace EposServer.Tests
         {
             // A pause also holds the Connections list as it is, so it starts once that is empty.
             cEposApp.WaitFor(ConnectionsEmpty);
-            m_objApp.Click("Button4");
+            m_objApp.Click("BtnPause");
             int iFrom = LogEnd();
             Assert.Equal("ERROR", cEposApp.Request("PAUSED"));
             Assert.True(cEposApp.LogHas("Request Not Readable: PAUSED", iFrom));
-            m_objApp.Click("Button4");
+            m_objApp.Click("BtnPause");
             Assert.True(cEposApp.LogHas("USER PRESSED PAUSE", iFrom));
             Assert.DoesNotContain("Request Not Readable: PAUSED", m_objApp.ServerLog());
-            m_objApp.Click("Button2");
+            m_objApp.Click("BtnClearMessages");
             Assert.True(cEposApp.LogHas("USER PRESSED CLEAR MESSAGES", iFrom));
             Assert.Empty(m_objApp.ServerLog());
         }
@@ -209,9 +209,9 @@ namespace EposServer.Tests
         public void SimBcAndSimDallas_WithNoEposWindow_TypeNothing()
         {
             int iFrom = cEposApp.LogText(szType: "TRACE").Length;
-            m_objApp.Click("Button6");
+            m_objApp.Click("BtnSimBC");
             cEposApp.AnswerInputBox("12345");
-            m_objApp.Click("Button7");
+            m_objApp.Click("BtnSimDallas");
             cEposApp.AnswerInputBox("");
             Assert.True(cEposApp.LogHas("USER PRESSED SIM DALLAS", 0));
             Assert.Equal("OK", cEposApp.Request("4,2,98"));
@@ -261,7 +261,7 @@ namespace EposServer.Tests
         public void UnhandledException_OnTheUiThread_IsLogged()
         {
             int iFrom = cEposApp.LogText(szType: "TRACE").Length;
-            Control objButton = m_objApp.Get<Control>("Button2");
+            Control objButton = m_objApp.Get<Control>("BtnClearMessages");
             PaintEventHandler objFault = null;
             objFault = (sender, e) =>
             {

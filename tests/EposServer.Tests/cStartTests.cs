@@ -43,7 +43,7 @@ namespace EposServer.Tests
                 Assert.Contains("|This Ecr 1 Loaded: 127.0.0.1 UDP Port 16001", szFile);
                 Assert.Contains("|Server Started On Port 16000", szFile);
 
-                objApp.Click("Button1");
+                objApp.Click("BtnQuitServer");
                 Assert.True(objApp.MainThread.Join(10000));
             }
 
