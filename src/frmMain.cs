@@ -95,7 +95,7 @@ namespace EposServer
         internal System.Windows.Forms.Button BtnInfo;
         internal System.Windows.Forms.TabControl TabControl1;
         internal System.Windows.Forms.TabPage TabPage1;
-        internal System.Windows.Forms.ListView ListView1;
+        internal System.Windows.Forms.ListView lstServerLog;
         internal System.Windows.Forms.TabPage TabPage2;
         internal System.Windows.Forms.ListView lstConnections;
         internal System.Windows.Forms.Button BtnSimBC;
@@ -151,7 +151,7 @@ namespace EposServer
             BtnInfo = new System.Windows.Forms.Button();
             TabControl1 = new System.Windows.Forms.TabControl();
             TabPage1 = new System.Windows.Forms.TabPage();
-            ListView1 = new System.Windows.Forms.ListView();
+            lstServerLog = new System.Windows.Forms.ListView();
             TabPage2 = new System.Windows.Forms.TabPage();
             lstConnections = new System.Windows.Forms.ListView();
             TabPage3 = new System.Windows.Forms.TabPage();
@@ -282,7 +282,7 @@ namespace EposServer
             //
             // TabPage1
             //
-            TabPage1.Controls.Add(ListView1);
+            TabPage1.Controls.Add(lstServerLog);
             TabPage1.Location = new System.Drawing.Point(4, 22);
             TabPage1.Name = "TabPage1";
             TabPage1.Padding = new System.Windows.Forms.Padding(3);
@@ -291,18 +291,18 @@ namespace EposServer
             TabPage1.Text = "Server Log";
             TabPage1.UseVisualStyleBackColor = true;
             //
-            // ListView1
+            // lstServerLog
             //
-            ListView1.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;
-            ListView1.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 0);
-            ListView1.FullRowSelect = true;
-            ListView1.HideSelection = false;
-            ListView1.Location = new System.Drawing.Point(4, 6);
-            ListView1.Name = "ListView1";
-            ListView1.Size = new System.Drawing.Size(769, 435);
-            ListView1.TabIndex = 3;
-            ListView1.UseCompatibleStateImageBehavior = false;
-            ListView1.View = System.Windows.Forms.View.Details;
+            lstServerLog.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;
+            lstServerLog.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 0);
+            lstServerLog.FullRowSelect = true;
+            lstServerLog.HideSelection = false;
+            lstServerLog.Location = new System.Drawing.Point(4, 6);
+            lstServerLog.Name = "lstServerLog";
+            lstServerLog.Size = new System.Drawing.Size(769, 435);
+            lstServerLog.TabIndex = 3;
+            lstServerLog.UseCompatibleStateImageBehavior = false;
+            lstServerLog.View = System.Windows.Forms.View.Details;
             //
             // TabPage2
             //
@@ -624,11 +624,11 @@ namespace EposServer
 
         private void AddListBoxItemServer(long lThreadID, long lFromEcr, long lJobNo, string szPort, string szMessage)
         {
-            if (ListView1.InvokeRequired)
+            if (lstServerLog.InvokeRequired)
             {
                 try
                 {
-                    ListView1.BeginInvoke(objCallBack_AddListBoxItemServer, new object[] { lThreadID, lFromEcr, lJobNo, szPort, szMessage });
+                    lstServerLog.BeginInvoke(objCallBack_AddListBoxItemServer, new object[] { lThreadID, lFromEcr, lJobNo, szPort, szMessage });
                 }
                 catch (Exception)
                 {
@@ -652,7 +652,7 @@ namespace EposServer
                 objItemRow.SubItems.Add(objSubItemColumn);
                 lock (m_objAddItemLock)
                 {
-                    ListView1.Items.Add(objItemRow);
+                    lstServerLog.Items.Add(objItemRow);
                     try
                     {
                         objItemRow.Selected = true;
@@ -663,7 +663,7 @@ namespace EposServer
 
                     try
                     {
-                        ListView1.FocusedItem = objItemRow;
+                        lstServerLog.FocusedItem = objItemRow;
                     }
                     catch (Exception)
                     {
@@ -681,8 +681,8 @@ namespace EposServer
                     {
                         // Past 300 rows the log view is cleared completely. The log file still
                         // keeps every entry.
-                        if (ListView1.Items.Count > 300)
-                            ListView1.Items.Clear();
+                        if (lstServerLog.Items.Count > 300)
+                            lstServerLog.Items.Clear();
                     }
                     catch (Exception)
                     {
@@ -944,16 +944,16 @@ namespace EposServer
                 }
             }
 
-            ListView1.Columns.Clear();
-            ListView1.Columns.Add("Date", 75, HorizontalAlignment.Left);
-            ListView1.Columns.Add("Time", 65, HorizontalAlignment.Left);
-            ListView1.Columns.Add("Thread", 60, HorizontalAlignment.Left);
-            ListView1.Columns.Add("From", 40, HorizontalAlignment.Left);
-            ListView1.Columns.Add("Job", 30, HorizontalAlignment.Left);
-            ListView1.Columns.Add("Port", 90, HorizontalAlignment.Left);
-            ListView1.Columns.Add("Message", 600, HorizontalAlignment.Left);
-            ListView1.FullRowSelect = true;
-            ListView1.MultiSelect = false;
+            lstServerLog.Columns.Clear();
+            lstServerLog.Columns.Add("Date", 75, HorizontalAlignment.Left);
+            lstServerLog.Columns.Add("Time", 65, HorizontalAlignment.Left);
+            lstServerLog.Columns.Add("Thread", 60, HorizontalAlignment.Left);
+            lstServerLog.Columns.Add("From", 40, HorizontalAlignment.Left);
+            lstServerLog.Columns.Add("Job", 30, HorizontalAlignment.Left);
+            lstServerLog.Columns.Add("Port", 90, HorizontalAlignment.Left);
+            lstServerLog.Columns.Add("Message", 600, HorizontalAlignment.Left);
+            lstServerLog.FullRowSelect = true;
+            lstServerLog.MultiSelect = false;
             lstConnections.Columns.Clear();
             lstConnections.Columns.Add("IP", 100, HorizontalAlignment.Left);
             lstConnections.Columns.Add("Time", 200, HorizontalAlignment.Left);
@@ -1294,7 +1294,7 @@ namespace EposServer
         private void BtnClearMessages_Click(object sender, EventArgs e)
         {
             DoStatus(0, 0, 0, "0", "USER PRESSED CLEAR MESSAGES");
-            ListView1.Items.Clear();
+            lstServerLog.Items.Clear();
             MemoryManagement.FlushAllMemory();
         }
 

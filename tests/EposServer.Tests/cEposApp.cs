@@ -111,7 +111,7 @@ namespace EposServer.Tests
         {
             return Ui(() =>
             {
-                ListView objList = Get<ListView>("ListView1");
+                ListView objList = Get<ListView>("lstServerLog");
                 var szLines = new string[objList.Items.Count];
                 for (int i = 0; i < szLines.Length; i++)
                     szLines[i] = objList.Items[i].SubItems[6].Text;
