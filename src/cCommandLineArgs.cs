@@ -31,7 +31,7 @@ public class cCommandLineArgs
 
         var szSeparators = "-/";
         var szCommand = string.Empty;
-        string[]? szArr1 = null;
+        string[]? szSwitches = null;
 
         try
         {
@@ -55,11 +55,11 @@ public class cCommandLineArgs
 
         // Any dash or slash splits, including one inside switch data, so "/FULLSCREEN a-b" yields
         // the pieces "FULLSCREEN a" and "b".
-        if (szCommand.Length > 0) szArr1 = szCommand.Split(szSeparators.ToCharArray());
+        if (szCommand.Length > 0) szSwitches = szCommand.Split(szSeparators.ToCharArray());
 
-        if (szArr1 != null && szArr1.Length >= 0)
+        if (szSwitches != null && szSwitches.Length >= 0)
         {
-            foreach (var szItem in szArr1)
+            foreach (var szItem in szSwitches)
             {
                 var szArg = string.Empty;
                 var szData = string.Empty;
@@ -69,22 +69,22 @@ public class cCommandLineArgs
                     // The first space-separated word is the switch name and the rest is its data.
                     // Both are uppercased, and each data word gets a trailing space that the later
                     // Trim drops.
-                    var szArr2 = szItem.Split(' ');
-                    if (szArr2 != null)
+                    var szWords = szItem.Split(' ');
+                    if (szWords != null)
                     {
                         try
                         {
-                            szArg = szArr2[0].ToUpper();
+                            szArg = szWords[0].ToUpper();
                         }
                         catch (Exception)
                         {
                         }
 
-                        if (szArr2.Length > 1)
+                        if (szWords.Length > 1)
                         {
                             try
                             {
-                                for (var i = 1; i < szArr2.Length; i++) szData = szData + szArr2[i].ToUpper() + " ";
+                                for (var i = 1; i < szWords.Length; i++) szData = szData + szWords[i].ToUpper() + " ";
                             }
                             catch (Exception)
                             {
